@@ -21,6 +21,9 @@ namespace Ixvonix.MessageService
         // register user name and its message path
         public static RegisterList register = null;
 
+        // the MessageService that registered as MessageService.serverName, whose Handler gets its messages
+        public static MessageService service = null;
+
         public void AddUser(string user, string path)
         {
             lock (register)
@@ -135,6 +138,10 @@ namespace Ixvonix.MessageService
         {
             string path = getUserPath(role);
 
+            if (path == MessageService.serverName && service != null)
+            {
+                return service.Handler(mo);
+            }
             if (path != "ERROR")
             {
                 try

@@ -25,6 +25,7 @@ namespace Ixvonix.MessageService
             eventListeners = new Dictionary<string, AppEventHandler>();
 
             this.server = server;
+            MessageServer.service = this;
             this.server.AddUser(serverName, serverName);
         }
 

@@ -51,5 +51,28 @@ namespace Ixvonix.MessageService.Tests
             Assert.Equal(new[] { "sm-first^end" }, third);
             Assert.Empty(first);
         }
+
+        [Fact]
+        public void EventsReachEverySubscriberUntilUnsubscribed()
+        {
+            List<string> kept = new List<string>(), dropped = new List<string>(), server = new List<string>();
+            MessageService service = new MessageService(new MessageServer());
+            service.SubscribeEvent("ev-saved", (sender, name, args) => server.Add(sender + "/" + name + "/" + args));
+            MessageClient publisher = new MessageClient("ev-publisher", "user");
+            MessageClient subscriber = new MessageClient("ev-subscriber", "user");
+            AppEventHandler drop = (sender, name, args) => { lock (dropped) dropped.Add(sender + "/" + args); };
+            subscriber.SubscribeEvent("ev-saved", drop);
+            subscriber.SubscribeEvent("ev-saved", (sender, name, args) => { lock (kept) kept.Add(sender + "/" + args); });
+
+            publisher.PublishEvent("ev-publisher", "ev-saved", 1);
+            Assert.True(Until(() => kept.Count == 1));
+            subscriber.UnSubscribeEvent("ev-saved", drop);
+            service.PublishEvent("<server>", "ev-saved", 2);
+
+            Assert.True(Until(() => kept.Count == 2));
+            Assert.Equal(new[] { "ev-publisher/1", "<server>/2" }, kept);
+            Assert.Equal(new[] { "ev-publisher/1" }, dropped);
+            Assert.Equal(new[] { "ev-publisher/ev-saved/1", "<server>/ev-saved/2" }, server);
+        }
     }
 }
