@@ -14,6 +14,7 @@ namespace Ixvonix.MessageService
         {
            _configLock = new object();
            register = RegisterList.GetInstance();
+           Load();
         }
          
         static List<MessageEntry> messageQueue = null;
@@ -35,6 +36,7 @@ namespace Ixvonix.MessageService
                 }
                 register.DicR.Add(user, path);
             }
+            FlushQueue(user);
         }
 
         public string getUserPath(string user)
@@ -151,6 +153,10 @@ namespace Ixvonix.MessageService
                     msgQueue.Send(mo);
                 }
                 catch { }
+            }
+            else
+            {
+                messageQueue.Add(new MessageEntry(role, mo));
             }
             return true;
         }
