@@ -35,6 +35,17 @@ namespace Ixvonix.MessageService.Tests
         }
 
         [Fact]
+        public void JoinMapsTheUserToItsQueueAndUnregisterRemovesIt()
+        {
+            MessageClient client = new MessageClient("jl-user", "user");
+            MessageServer server = new MessageServer();
+
+            Assert.EndsWith(@"\Private$\jl-user", server.GetAll()["jl-user"]);
+            client.Unregister();
+            Assert.Equal("ERROR", server.getUserPath("jl-user"));
+        }
+
+        [Fact]
         public void SendMessageReachesOnlyTheReceivers()
         {
             List<string> first = new List<string>(), second = new List<string>(), third = new List<string>();
@@ -50,6 +61,39 @@ namespace Ixvonix.MessageService.Tests
             Assert.Equal(new[] { "sm-first^hello" }, second);
             Assert.Equal(new[] { "sm-first^end" }, third);
             Assert.Empty(first);
+        }
+
+        [Fact]
+        public void BrocastReachesEveryClientAndTheServer()
+        {
+            List<string> first = new List<string>(), second = new List<string>(), server = new List<string>();
+            MessageService service = new MessageService(new MessageServer());
+            service.messageListener = text => server.Add(text);
+            MessageClient sender = Join("bc-first", first);
+            Join("bc-second", second);
+
+            sender.Brocast("all");
+
+            Assert.True(Until(() => first.Count > 0 && second.Count > 0));
+            Assert.Equal(new[] { "bc-first^all" }, first);
+            Assert.Equal(new[] { "bc-first^all" }, second);
+            Assert.Equal(new[] { "all" }, server);
+        }
+
+        [Fact]
+        public void SendDataReachesTheDataListener()
+        {
+            List<string> data = new List<string>();
+            MessageService service = new MessageService(new MessageServer());
+            MessageClient sender = new MessageClient("sd-sender", "user");
+            MessageClient receiver = new MessageClient("sd-receiver", "user");
+            receiver.dataListener += (text, value) => { lock (data) data.Add(text + "=" + value); };
+
+            sender.SendData("count", 3, "sd-receiver");
+            service.SendData(5, "rate", "sd-receiver");
+
+            Assert.True(Until(() => data.Count == 2));
+            Assert.Equal(new[] { "count=3", "rate=5" }, data);
         }
 
         [Fact]
@@ -73,6 +117,42 @@ namespace Ixvonix.MessageService.Tests
             Assert.Equal(new[] { "ev-publisher/1", "<server>/2" }, kept);
             Assert.Equal(new[] { "ev-publisher/1" }, dropped);
             Assert.Equal(new[] { "ev-publisher/ev-saved/1", "<server>/ev-saved/2" }, server);
+        }
+
+        [Fact]
+        public void RawListenerSeesEachMessageFirstAndItsFlagStopsTheDispatch()
+        {
+            List<string> raw = new List<string>(), texts = new List<string>();
+            MessageClient client = Join("raw-client", texts);
+            client.rawListener += (MessageObject mo, out bool retFlag) =>
+            {
+                lock (raw) raw.Add(mo.Text + (texts.Count == 0 ? " first" : ""));
+                retFlag = mo.Text == "stop";
+            };
+
+            client.SendMessage("stop", "raw-client");
+            client.SendMessage("go", "raw-client");
+
+            Assert.True(Until(() => texts.Count > 0));
+            Assert.Equal(new[] { "stop first", "go first" }, raw);
+            Assert.Equal(new[] { "raw-client^go" }, texts);
+        }
+
+        [Fact]
+        public void ReceiverAnswersForTheWorkflowHandlers()
+        {
+            List<string> texts = new List<string>();
+            MessageClient client = Join("rcv-client", texts);
+            TaskInfo task = new TaskInfo();
+
+            Assert.True(client.receiver(new MessageObject(new[] { "rcv-client" }, "x", "direct")));
+            Assert.Equal(new[] { "x^direct" }, texts);
+            Assert.False(client.receiver(new MessageObject("rcv-client", "x", task)));
+            Assert.False(client.receiver(new MessageObject("rcv-client", "x", task, WorkFlowCommandType.Stop)));
+            client.wfTaskStarter += t => true;
+            client.wfCommand += (t, cmd) => cmd == WorkFlowCommandType.Stop;
+            Assert.True(client.receiver(new MessageObject("rcv-client", "x", task)));
+            Assert.True(client.receiver(new MessageObject("rcv-client", "x", task, WorkFlowCommandType.Stop)));
         }
     }
 }

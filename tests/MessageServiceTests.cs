@@ -40,6 +40,53 @@ namespace Ixvonix.MessageService.Tests
         }
 
         [Fact]
+        public void StartTaskAndIssuedCommandReachTheClient()
+        {
+            List<string> calls = new List<string>();
+            MessageService service = new MessageService(new MessageServer());
+            MessageClient client = new MessageClient("task-client", "user");
+            client.wfTaskStarter += task => { lock (calls) calls.Add("start " + task.Result); return true; };
+            client.wfCommand += (task, cmd) => { lock (calls) calls.Add(cmd + " " + task.Result); return true; };
+
+            service.StartTask("task-client", new TaskInfo { Result = 7 });
+            new MessageServer().Issue(new MessageObject("task-client", "<server>", new TaskInfo { Result = 8 }, WorkFlowCommandType.Stop));
+
+            Assert.True(Until(() => calls.Count == 2));
+            Assert.Equal(new[] { "start 7", "Stop 8" }, calls);
+        }
+
+        [Fact]
+        public void ServerSendsTextToReceiversOrEveryone()
+        {
+            List<string> named = new List<string>(), other = new List<string>(), server = new List<string>();
+            MessageService service = new MessageService(new MessageServer());
+            service.messageListener = text => server.Add(text);
+            Join("st-named", named);
+            Join("st-other", other);
+
+            service.SendMessage("one", "st-named");
+            service.SendMessage("all");
+            new MessageClient("st-sender", "user").SendData("value", 5, "<server>");
+
+            Assert.True(Until(() => named.Count == 2 && other.Count == 1));
+            Assert.Equal(new[] { "<server>^one", "<server>^all" }, named);
+            Assert.Equal(new[] { "<server>^all" }, other);
+            Assert.Equal(new[] { "all", "value[5]" }, server);
+        }
+
+        [Fact]
+        public void ReportResultCallsWttAndFailsWithoutIt()
+        {
+            List<int> results = new List<int>();
+            MessageService service = new MessageService(new MessageServer());
+
+            Assert.False(service.ReportResult(1, new TaskInfo()));
+            service.wtt = (result, task) => { results.Add(result); return true; };
+            Assert.True(service.ReportResult(1, new TaskInfo()));
+            Assert.Equal(new[] { 1 }, results);
+        }
+
+        [Fact]
         public void MessageForAnAbsentUserArrivesWhenItJoins()
         {
             List<string> late = new List<string>(), back = new List<string>();
