@@ -140,7 +140,7 @@ namespace Ixvonix.MessageService
         {
             string path = getUserPath(role);
 
-            if (path == MessageService.serverName && service != null)
+            if (path == MessageService.serverName)
             {
                 return service.Handler(mo);
             }
