@@ -117,14 +117,9 @@ namespace Ixvonix.MessageService
                 MessageQueue.Delete(@".\Private$\" + user);
             }
             MessageQueue msgQueue = MessageQueue.Create(@".\Private$\" + user);
-            string ipAddress = "";
-            OperatingSystem os = Environment.OSVersion;
-            if (os.Platform == PlatformID.Win32NT && os.Version.Major == 6)
-            {
-                ipAddress= Dns.GetHostEntry(Dns.GetHostName()).AddressList[2].ToString();
-            }else{
-                ipAddress = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0].ToString();
-            }
+            // A DIRECT=TCP path takes an IPv4 address: the host's first one, wherever it stands in the list
+            string ipAddress = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList,
+                address => address.AddressFamily == AddressFamily.InterNetwork).ToString();
             path = "FormatName:DIRECT=TCP:" + ipAddress + msgQueue.Path.Substring(1);
 
             Register();
@@ -240,8 +235,13 @@ namespace Ixvonix.MessageService
                         fireEvent(mo.Sender, mo.Text, mo.ValueObject);
                 }
             }
-            catch (MessageQueueException)
+            catch (MessageQueueException e)
             {
+                // Receive on, unless the queue is gone
+                if (e.MessageQueueErrorCode != MessageQueueErrorCode.QueueDeleted)
+                {
+                    ((MessageQueue)source).BeginReceive();
+                }
             }
         }
 
@@ -319,13 +319,13 @@ namespace Ixvonix.MessageService
                 MessageServer server = new MessageServer();
                 MessageObject mo = new MessageObject(receivers, user, text);
 
-                server.Issue(mo);
+                return server.Issue(mo);
             }
             catch (Exception)
             {
             }
 
-            return true;
+            return false;
         }
 
         public bool Brocast(string text)
@@ -336,12 +336,13 @@ namespace Ixvonix.MessageService
                 MessageObject mo = new MessageObject(new string[] { }, user, text);
 
                 server.Broadcast(mo);
+                return true;
             }
             catch (Exception)
             {
             }
 
-            return true;
+            return false;
         }
 
         public bool SendData(string text, object data, params string[] receivers)
@@ -350,14 +351,14 @@ namespace Ixvonix.MessageService
             {
                 MessageServer server = new MessageServer();
                 MessageObject mo = new MessageObject(receivers, user, text, data);
-                server.Issue(mo);
+                return server.Issue(mo);
 
             }
             catch (Exception)
             {
             }
 
-            return true;
+            return false;
         }
 
         public bool SendResult(bool result, TaskInfo task)
@@ -370,11 +371,12 @@ namespace Ixvonix.MessageService
 
                 MessageObject mo = new MessageObject("<server>", user, result, task);
 
-                server.Issue(mo);
+                retval = server.Issue(mo);
 
             }
             catch (Exception)
             {
+                retval = false;
             }
 
             return retval;
@@ -390,11 +392,12 @@ namespace Ixvonix.MessageService
 
                 MessageObject mo = new MessageObject("<server>", user, task, cmd);
 
-                server.Issue(mo);
+                retval = server.Issue(mo);
 
             }
             catch (Exception)
             {
+                retval = false;
             }
 
             return retval;

@@ -69,17 +69,19 @@ namespace Ixvonix.MessageService
         {
             lock (register)
             {
-                return register.DicR;
+                // A copy, that a register or unregister can't change while the caller reads it
+                return new Dictionary<string, string>(register.DicR);
             }
         }
 
-        // Issue the message, need to ensure processed
+        // Issue the message, need to ensure processed: false when any receiver's send fails
         public bool Issue(MessageObject mo, bool waiting)
         {
+            bool retval = true;
             foreach (string role in mo.ReceiverList)
-                _send(role, mo, false);
+                retval &= _send(role, mo, false);
 
-            return true;
+            return retval;
         }
 
         public bool Issue(MessageObject mo)
@@ -91,7 +93,7 @@ namespace Ixvonix.MessageService
         {
             if (register.DicR.Count > 0)
             {
-                foreach (string role in register.DicR.Keys)
+                foreach (string role in GetAll().Keys)
                     _send(role, mo, false);
             }
         }
@@ -148,11 +150,16 @@ namespace Ixvonix.MessageService
             {
                 try
                 {
-                    MessageQueue msgQueue = new MessageQueue(path);
-                    msgQueue.Formatter = new BinaryMessageFormatter(FormatterAssemblyStyle.Simple, FormatterTypeStyle.TypesAlways);
-                    msgQueue.Send(mo);
+                    using (MessageQueue msgQueue = new MessageQueue(path))
+                    {
+                        msgQueue.Formatter = new BinaryMessageFormatter(FormatterAssemblyStyle.Simple, FormatterTypeStyle.TypesAlways);
+                        msgQueue.Send(mo);
+                    }
                 }
-                catch { }
+                catch
+                {
+                    return false;
+                }
             }
             else
             {

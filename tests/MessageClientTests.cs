@@ -68,11 +68,12 @@ namespace Ixvonix.MessageService.Tests
         {
             List<string> first = new List<string>(), second = new List<string>(), server = new List<string>();
             MessageService service = new MessageService(new MessageServer());
-            service.messageListener = text => server.Add(text);
+            // A user who joins while the broadcast runs doesn't stop it
+            service.messageListener = text => { server.Add(text); new MessageClient("bc-joined", "user"); };
             MessageClient sender = Join("bc-first", first);
             Join("bc-second", second);
 
-            sender.Brocast("all");
+            Assert.True(sender.Brocast("all"));
 
             Assert.True(Until(() => first.Count > 0 && second.Count > 0));
             Assert.Equal(new[] { "bc-first^all" }, first);

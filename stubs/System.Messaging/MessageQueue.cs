@@ -22,12 +22,21 @@ namespace System.Messaging
         public IAsyncResult AsyncResult { get; set; }
     }
 
+    public enum MessageQueueErrorCode
+    {
+        QueueNotFound,
+        QueueDeleted
+    }
+
     public class MessageQueueException : Exception
     {
-        public MessageQueueException(string message)
+        public MessageQueueException(MessageQueueErrorCode errorCode, string message)
             : base(message)
         {
+            MessageQueueErrorCode = errorCode;
         }
+
+        public MessageQueueErrorCode MessageQueueErrorCode { get; private set; }
     }
 
     public class Message
@@ -35,7 +44,7 @@ namespace System.Messaging
         public object Body { get; set; }
     }
 
-    public class MessageQueue
+    public class MessageQueue : IDisposable
     {
         private static readonly string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MessageQueues");
         private static readonly object sendLock = new object();
@@ -84,7 +93,7 @@ namespace System.Messaging
         {
             if (!Directory.Exists(folder))
             {
-                throw new MessageQueueException("Queue " + Path + " does not exist");
+                throw new MessageQueueException(MessageQueueErrorCode.QueueNotFound, "Queue " + Path + " does not exist");
             }
             string name;
             lock (sendLock)
@@ -137,7 +146,7 @@ namespace System.Messaging
             string file = ((Task<string>)asyncResult).Result;
             if (file == null || !File.Exists(marker))
             {
-                throw new MessageQueueException("Queue " + Path + " was deleted");
+                throw new MessageQueueException(MessageQueueErrorCode.QueueDeleted, "Queue " + Path + " was deleted");
             }
             Message message = new Message();
             using (FileStream stream = File.OpenRead(file))
@@ -146,6 +155,13 @@ namespace System.Messaging
             }
             File.Delete(file);
             return message;
+        }
+
+        /// <summary>
+        /// A folder queue holds no handle: nothing to free
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
