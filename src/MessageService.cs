@@ -46,7 +46,7 @@ namespace Ixvonix.MessageService
             else if (mo.Type == MessageType.WorkFlowTaskStarter)
             {
                 if (wts != null)
-                    retval = (bool)wts((TaskInfo)mo.ValueObject);
+                    retval = wts((TaskInfo)mo.ValueObject);
             }
             else if (mo.Type == MessageType.WorkFlowTaskTerminator)
             {
@@ -54,13 +54,13 @@ namespace Ixvonix.MessageService
                 {
                     TaskInfo task = (TaskInfo)mo.ValueObject;
 
-                    retval = (bool)wtt((int)task.Result, task);
+                    retval = wtt(task.Result, task);
                 }
             }
             else if (mo.Type == MessageType.WorkFlowCommand)
             {
                 if (wcd != null)
-                    retval = (bool)wcd((TaskInfo)mo.ValueObject, mo.Cmd);
+                    retval = wcd((TaskInfo)mo.ValueObject, mo.Cmd);
             }
             else if (mo.Type == MessageType.Event)
             {
