@@ -288,11 +288,7 @@ namespace Ixvonix.MessageService
                 if (eventListeners.ContainsKey(eventName))
                     eventListeners[eventName] = (AppEventHandler)System.Delegate.Combine(eventListeners[eventName], handler);
                 else
-                {
-                    AppEventHandler eh = null;
-                    eh += handler;
-                    eventListeners.Add(eventName, eh);
-                }
+                    eventListeners.Add(eventName, handler);
             }
             catch { }
         }
