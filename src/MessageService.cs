@@ -147,7 +147,7 @@ namespace Ixvonix.MessageService
                     server.Broadcast(mo);                    
                 }
                 else
-                    server.Issue(mo);
+                    retval = server.Issue(mo);
             }
             catch (Exception)
             {
